@@ -13,7 +13,8 @@ sealed class Launcher : Form
 {
     private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string Cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JianghuStory", "Windows");
-    private const string Feed = "https://updates.game.example/windows/";
+    // LAUNCHER_FEED points the launcher at another feed, such as the stand-in in stubs/.
+    private static readonly string Feed = Environment.GetEnvironmentVariable("LAUNCHER_FEED") ?? "https://updates.game.example/windows/";
     private const string GameExe = "JianghuStory.exe";
     private readonly ComboBox sizes = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 210 };
     private readonly CheckBox full = new CheckBox { Text = "เต็มจอ", AutoSize = true };
