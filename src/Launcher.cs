@@ -172,8 +172,11 @@ sealed class Launcher : Form
     internal static string ApplyRelease(string root, string cache, Action<string, string> fetch)
     {
         Directory.CreateDirectory(cache);
-        using (new FileStream(Path.Combine(cache, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        using (FileStream held = new FileStream(Path.Combine(cache, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
         {
+            // Mono enforces FileShare only within one process, so a byte-range lock also keeps a
+            // second launcher out.
+            held.Lock(0, 1);
             // Each run stages in its own fresh folder, which the finally block removes whether the
             // update succeeds or throws.
             string work = Directory.CreateDirectory(Path.Combine(cache, "stage-" + Guid.NewGuid().ToString("N"))).FullName;
