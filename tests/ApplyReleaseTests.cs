@@ -22,7 +22,7 @@ public sealed class ApplyReleaseTests : IDisposable
     private string Apply() { return Launcher.ApplyRelease(root, Cache, (leaf, file) => { fetched.Add(leaf); File.Copy(Path.Combine(Feed, leaf), file); }); }
 
     /// <summary>
-    /// Publishes a new game package as <id>.zip with latest.xml naming it. The id is the package's SHA-256
+    /// Publishes a new game package, named after its id, with latest.xml naming it. The id is the package's SHA-256
     /// unless one is given; without UnityPlayer.dll the package is incomplete.
     /// </summary>
     private string Publish(string id = null, bool complete = true)
