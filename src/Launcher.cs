@@ -209,7 +209,9 @@ sealed class Launcher : Form
                     if (!File.Exists(Path.Combine(extracted, GameExe)) || !File.Exists(Path.Combine(extracted, "UnityPlayer.dll")))
                         throw new InvalidDataException("Incomplete game package");
                     // The package is extracted and checked in the staging folder first. The
-                    // destination folder only appears once it holds the required files.
+                    // destination folder only appears once it holds the required files; one left
+                    // without its executable is removed first, as Move will not overwrite it.
+                    if (Directory.Exists(destination)) Directory.Delete(destination, true);
                     Directory.Move(extracted, destination);
                 }
                 // The new ID is written beside the pointer and then swapped in with Replace or

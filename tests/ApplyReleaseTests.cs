@@ -49,6 +49,10 @@ public sealed class ApplyReleaseTests : IDisposable
         Assert.Equal(second, File.ReadAllText(Path.Combine(Cache, "current.txt")));
         Assert.Equal(new[] { "latest.xml", first + ".zip", "latest.xml", second + ".zip" }, fetched);
         Assert.Empty(Directory.GetDirectories(Cache, "stage-*"));
+        // An install folder whose executable was removed is replaced on the next update.
+        File.Delete(Path.Combine(Cache, second, "JianghuStory.exe"));
+        Assert.Equal(Updated, Apply());
+        Assert.True(File.Exists(Path.Combine(Cache, second, "JianghuStory.exe")));
     }
 
     [Fact]
