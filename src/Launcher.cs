@@ -30,7 +30,7 @@ sealed class Launcher : Form
     /// Accepts exactly 64 lowercase hex characters. \A and \z reject a trailing newline that ^ and
     /// $ would let through. The ID doubles as a folder name, so it cannot contain path separators.
     /// </summary>
-    private static bool HashId(string id) { return Regex.IsMatch(id ?? "", "\\A[a-f0-9]{64}\\z"); }
+    private static bool IsPatchId(string id) { return Regex.IsMatch(id ?? "", "\\A[a-f0-9]{64}\\z"); }
     /// <summary>
     /// Falls back to the bundled Root\Game copy when the pointer is missing or malformed, or names
     /// a folder without the executable.
@@ -40,7 +40,7 @@ sealed class Launcher : Form
         string pointer = Path.Combine(Cache, "current.txt");
         if (File.Exists(pointer)) {
             string id = File.ReadAllText(pointer).Trim();
-            if (HashId(id)) {
+            if (IsPatchId(id)) {
                 string installed = Path.Combine(Cache, id, GameExe);
                 if (File.Exists(installed)) return installed;
             }
@@ -161,7 +161,7 @@ sealed class Launcher : Form
     private static string ReadId(string path)
     {
         if (!File.Exists(path)) return "";
-        string id = File.ReadAllText(path).Trim(); return HashId(id) ? id : "";
+        string id = File.ReadAllText(path).Trim(); return IsPatchId(id) ? id : "";
     }
 
     /// <summary>
@@ -184,7 +184,7 @@ sealed class Launcher : Form
             {
                 string metadata = Path.Combine(work, "latest.xml"); fetch("latest.xml", metadata);
                 string id = (string)XElement.Load(metadata).Attribute("sha256");
-                if (!HashId(id)) throw new InvalidDataException("Invalid patch ID");
+                if (!IsPatchId(id)) throw new InvalidDataException("Invalid patch ID");
                 string pointer = Path.Combine(cache, "current.txt");
                 // Nothing to do when the pointer already names this ID and its executable is
                 // present.
